@@ -61,7 +61,7 @@ namespace Renberel.Compilers.VisualBNF
                 }
                 else
                 {
-                    o += "\\x" + ((int)s[i]).ToString("x");
+                    o += "\\x" + ((int)s[i]).ToString("x4");
                 }
             }
             return o;
@@ -178,26 +178,7 @@ namespace Renberel.Compilers.VisualBNF
                 }
                 if (i >= ci.DFAUnicodeTable.GetLength(0))
                 {
-                    if (i == ci.DFAUnicodeTable.GetLength(0))
-                    {
-                        al.Add("},");
-                    }
-                    a = "";
                     al.Add("// unicode relative lookup " + i);
-                    al.Add("{");
-                    for (int j = 0; j < 256; j++)
-                    {
-                        a += ci.DFATable[i, j];
-                        if (j < 255)
-                        {
-                            a += ",";
-                        }
-                        if (j % 16 == 15)
-                        {
-                            al.Add(a);
-                            a = "";
-                        }
-                    }
                 }
                 if (i < ci.DFATable.GetLength(0) - 1)
                 {

@@ -837,7 +837,7 @@ namespace Renberel.Compilers.VisualBNF
                 {
                     // Equal literals used in several productions share one terminal, which is
                     // found by its label.
-                    Terminal t = FindTerminalByLabel("LITERAL_" + sub.ValueName.Substring(1, sub.ValueName.Length - 2));
+                    Terminal t = FindTerminalByLabel("LITERAL_" + UnescapeString(sub.ValueName));
                     if (t == null)
                     {
                         t = new Terminal(Terminal.TypeEnum.And);

@@ -10,7 +10,7 @@ namespace Renberel.Compilers.VisualBNF
 			Information,
 			Warning,
 			Error,
-			Failure
+			Fatal
 		}
 		public ErrorTypeEnum ErrorType;
 		

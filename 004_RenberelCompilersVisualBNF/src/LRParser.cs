@@ -54,6 +54,7 @@ namespace Renberel.Compilers.VisualBNF
 		int nesting;
 		public ParseTree Tree;
 		int maxNesting=2;
+		int maxErrors;
 		int totalErrors;
 		int totalAccepted;
 		
@@ -65,8 +66,8 @@ namespace Renberel.Compilers.VisualBNF
 		#region "API"
 		
 		/// <summary>
-		/// Row and column are 1-based. A CR/LF pair counts as a single line break, because the
-		/// character right after a break does not move the column. An error with StartIndex -1 is
+		/// Row and column are 1-based. A CR/LF pair counts as a single line break, because the LF
+		/// right after a CR moves neither row nor column. An error with StartIndex -1 is
 		/// treated as end of input: the loop runs to the end of the text, and the error is given a
 		/// span one past the text.
 		/// </summary>
@@ -80,15 +81,15 @@ namespace Renberel.Compilers.VisualBNF
 				int j=0;
 				while (errors[i].StartIndex!=j && j<sourceText.Length)
 				{
-					if (!breakLine && (sourceText[j] == '\r' || sourceText[j] == '\n'))
+					if ((sourceText[j] == '\r' || sourceText[j] == '\n') && !(breakLine && sourceText[j] == '\n'))
 					{
 						column=1;
 						line++;
-						breakLine=true;
+						breakLine=sourceText[j] == '\r';
 					}
 					else
 					{
-						if (!breakLine) column++;
+						if (sourceText[j] != '\n') column++;
 						breakLine=false;
 					}
 					j++;
@@ -108,7 +109,7 @@ namespace Renberel.Compilers.VisualBNF
 			// The clone gets its own empty error list, so errors added to a trial parser never
 			// reach this parser's list.
 			List<CompilerError> errors = new List<CompilerError>();
-			LRParser parser = new LRParser(compilerInput, errors);
+			LRParser parser = new LRParser(compilerInput, errors, maxErrors);
 			parser.SetSource(scanner.Text);
 			parser.Copy(this);
 			return parser;
@@ -132,10 +133,11 @@ namespace Renberel.Compilers.VisualBNF
 			stackObject = new Stack<LRObject>(new Stack<LRObject>(parser.stackObject));
 		}
 		
-		public LRParser(CompilerInput compilerInput, List<CompilerError> errors)
+		public LRParser(CompilerInput compilerInput, List<CompilerError> errors, int maxErrors)
 		{
 			this.compilerInput = compilerInput;
 			this.errors = errors;
+			this.maxErrors = maxErrors;
 			this.scanner = new Scanner(compilerInput);
 			terminals = compilerInput.TerminalSymbols;
 			productions = compilerInput.ProductionSymbols;
@@ -424,6 +426,11 @@ namespace Renberel.Compilers.VisualBNF
 				if (token == -1)
 				{
 					totalErrors++;
+					// Once the top-level list holds maxErrors entries no more recovery is tried.
+					if (nesting == 0 && errors.Count >= maxErrors)
+					{
+						break;
+					}
 					// Recovery inside recovery is limited to maxNesting levels (2). This stops
 					// trial clones from spawning further clones without end.
 					if (nesting >= maxNesting)
@@ -449,6 +456,10 @@ namespace Renberel.Compilers.VisualBNF
 					if (state == -1)
 					{
 						totalErrors++;
+						if (nesting == 0 && errors.Count >= maxErrors)
+						{
+							break;
+						}
 
 						if (afterRecover && scanner.Eof)
 						{

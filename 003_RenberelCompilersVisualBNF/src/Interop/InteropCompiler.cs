@@ -80,7 +80,7 @@ namespace Renberel.Compilers.VisualBNF.Interop
 
             LRParser.Result r = lr.Parse();
 
-            if (r == LRParser.Result.Success)
+            if (r == LRParser.Result.Accepted)
             {
                 // The tree is cut and renumbered only on a successful parse, and before semantics
                 // runs on it.
@@ -152,7 +152,7 @@ namespace Renberel.Compilers.VisualBNF.Interop
 
             LRParser.Result r = lr.Parse();
 
-            if (r == LRParser.Result.Success)
+            if (r == LRParser.Result.Accepted)
             {
                 lr.Tree.CutAST(lr.Tree);
                 lr.Tree.RebuildTree(lr.Tree, 0);
