@@ -5,6 +5,9 @@ using System.Windows.Forms;
 using SybeLor.Licensing;
 using Xunit;
 
+// Mono's Windows Forms is not thread-safe: forms made on parallel test threads crash the test host.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Renberel.Compilers.VisualBNF.Tests
 {
     public class ClearCommentsTests
