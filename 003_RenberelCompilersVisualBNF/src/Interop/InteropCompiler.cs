@@ -38,6 +38,7 @@ namespace Renberel.Compilers.VisualBNF.Interop
             // shown.
             Splash splash = new Splash();
             splash.Show();
+            Application.DoEvents();
             System.Threading.Thread.Sleep(5000);
 
             splash.Hide();
