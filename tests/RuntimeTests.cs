@@ -147,6 +147,9 @@ namespace Renberel.Compilers.VisualBNF.Tests
             Assert.Equal(3, d.ChildNodes[0].Depth);
             Assert.Equal("Root C x D y", Walk(root));
             Assert.Equal(4, root.GetNumDescendants());
+            ParseTree x = c.ChildNodes[0];
+            Assert.Same(d, x.GetSibling(1));
+            Assert.Null(x.GetSibling(2));
         }
 
         [Fact]
@@ -202,6 +205,13 @@ namespace Renberel.Compilers.VisualBNF.Tests
             Assert.Equal(13, search.Find().StartIndex);
             Assert.Equal(19, search.Find().StartIndex);
             Assert.Null(search.Find());
+            // The subtree's last node, ';', matches by type; C's PRODS after it lies outside.
+            search.MarkStartPoint(second, "PRODS", true, null, false, ParseTree.ParseTreeType.Terminal, true);
+            ParseTree found;
+            while ((found = search.Find()) != null)
+            {
+                Assert.True(found.Depth >= second.Depth, found.LabelName + " at " + found.StartIndex);
+            }
 
             search.MarkStartPoint(second, "IDENTIFIER", true);
             int count = 0;
@@ -214,6 +224,23 @@ namespace Renberel.Compilers.VisualBNF.Tests
             search.MarkStartPoint(second.ChildNodes[0], "", false, "::=", true);
             Assert.Same(second.ChildNodes[1], search.FindSibling());
             Assert.Null(search.FindSibling());
+        }
+
+        [Fact]
+        public void FindBackwardToFirstWalksBackToTheRoot()
+        {
+            ParseTree last = Tree().ChildNodes[0].ChildNodes[1];
+            last = last.ChildNodes[last.ChildNodes.Count - 1];
+            TreeSearch search = new TreeSearch();
+            search.MarkStartPoint(last, "IDENTIFIER", true);
+
+            List<int> starts = new List<int>();
+            ParseTree found;
+            while ((found = search.FindBackwardToFirst()) != null)
+            {
+                starts.Add(found.StartIndex);
+            }
+            Assert.Equal(new int[] { 26, 19, 13, 10, 0 }, starts.ToArray());
         }
     }
 
@@ -229,6 +256,7 @@ namespace Renberel.Compilers.VisualBNF.Tests
             error.Column = 5;
 
             Assert.Equal("Error: ; expected (Error Id: SC0002) at row 2, column 5", error.ToString());
+            Assert.Equal("Error:  (Error Id: ) at row -1, column -1", new CompilerError().ToString());
         }
     }
 }

@@ -55,11 +55,15 @@ namespace Renberel.Compilers.VisualBNF.Tests
                 "{Vowel} = [\"aeiou\"];\n" +
                 "{Consonant} = {Letter} - {Vowel} - [\"A-Z\"];\n" +
                 "{Hex} = {Digit} + [\"a-f\"];\n" +
+                "{Twice} = [\"a-ca\"];\n" +
+                "{Both} = {Twice} + {Digit};\n" +
                 "%Entry% = \"S\"; S ::= \"x\";", errors);
 
             Assert.Empty(errors);
             Assert.Equal("bcdfghjklmnpqrstvwxyz", new string(semantics.FindCharsetByName("Consonant").CalculatedChars.ToArray()));
             Assert.Equal("0123456789abcdef", new string(semantics.FindCharsetByName("Hex").CalculatedChars.ToArray()));
+            // A character listed twice is kept once, so the set can be calculated again.
+            Assert.Equal("abc", new string(semantics.FindCharsetByName("Twice").CalculatedChars.ToArray()));
         }
 
         [Fact]
@@ -118,6 +122,45 @@ namespace Renberel.Compilers.VisualBNF.Tests
             Assert.Equal(errorId, error.ErrorId);
             // An error stops the scanner from being built.
             Assert.Null(semantics.DFAStartNode);
+        }
+
+        // The LR item sets are built here only as far as they go without the lookahead closure
+        // of a production, which makes a licensed Semantics.
+        [Fact]
+        public void NestedChoicesGiveOneRightHandSideEach()
+        {
+            Semantics semantics = Run("%Entry% = \"S\"; S ::= \"a\" (\"b\" (\"c\" | \"d\") \"e\") \"f\";", new List<CompilerError>());
+            LRItemSet itemSet = new LRItemSet();
+            itemSet.MainProductions.Add(semantics.FindDynamicObjectByName("S"));
+            itemSet.GenerateProductionWithoutAlternatives();
+
+            List<string> sides = itemSet.LRItems.ConvertAll(item => string.Concat(item.SerializedProduction.ConvertAll(o => semantics.FindTerminalByName(o.Value).Value).ToArray()));
+            Assert.Equal(new string[] { "abcef", "abdef" }, sides.ToArray());
+        }
+
+        [Fact]
+        public void ATerminalAndAProductionOfOneNameGetATransitionEach()
+        {
+            DynamicParseObject start = new DynamicParseObject();
+            start.Type = ParseBaseObject.PE_TYPE.PE_PROD;
+            LRItemSet itemSet = new LRItemSet();
+            foreach (ParseBaseObject.PE_TYPE type in new ParseBaseObject.PE_TYPE[] { ParseBaseObject.PE_TYPE.PE_SCAN, ParseBaseObject.PE_TYPE.PE_PROD })
+            {
+                LRItem item = new LRItem();
+                item.Production = start;
+                DynamicParseObject symbol = new DynamicParseObject();
+                symbol.Type = type;
+                symbol.Value = "X";
+                item.SerializedProduction.Add(symbol);
+                itemSet.LRItems.Add(item);
+            }
+            LRItemSetCollecton itemSets = new LRItemSetCollecton();
+            itemSets.Add(itemSet);
+
+            itemSets.MakeTransitionsAndItemSets(new System.Windows.Forms.ToolStripProgressBar());
+
+            Assert.Equal(3, itemSets.Count);
+            Assert.Equal(2, itemSet.Transitions.Count);
         }
 
         [Fact]

@@ -114,14 +114,14 @@ namespace Renberel.Compilers.VisualBNF
 						{
 							// Each alternative after the first gets its own tracer that copies the
 							// current path and stacks. new Stack<T>(stack) enumerates top to
-							// bottom, so the copied stack comes out in reverse order.
+							// bottom and reverses, so each stack is copied twice to keep its order.
 							for (int k = 1; k < po.ChildNodes.Count; k++)
 							{
 								Tracer NewTracer = new Tracer();
 								NewTracer.SerializedProduction = new List<DynamicParseObject>(t.SerializedProduction);
 								NewTracer.Production = pe;
-								NewTracer.StackIndex = new Stack<int>(t.StackIndex);
-								NewTracer.StackObject = new Stack<DynamicParseObject>(t.StackObject);
+								NewTracer.StackIndex = new Stack<int>(new Stack<int>(t.StackIndex));
+								NewTracer.StackObject = new Stack<DynamicParseObject>(new Stack<DynamicParseObject>(t.StackObject));
 								NewTracer.StackIndex.Push(0);
 								NewTracer.StackObject.Push(po.ChildNodes[k]);
 
@@ -286,6 +286,9 @@ namespace Renberel.Compilers.VisualBNF
 
 					// Rebuild without duplicates; IsItemFound also merges lookaheads of repeated
 					// items into the first copy kept.
+					int lookAheadCount = 0;
+					for (int j = 0; j <= i; j++)
+						lookAheadCount += this.LRItems[j].LookAheads.Count;
 					LRItemSet lis2 = new LRItemSet();
 					for (int j = 0; j < this.LRItems.Count; j++)
 					{
@@ -298,6 +301,13 @@ namespace Renberel.Compilers.VisualBNF
 
 					for (int j = 0; j < lis2.LRItems.Count; j++)
 						this.LRItems.Add(lis2.LRItems[j]);
+
+					// Lookaheads merged into an item already processed must reach its closure
+					// items too, so the scan starts again.
+					for (int j = 0; j <= i; j++)
+						lookAheadCount -= this.LRItems[j].LookAheads.Count;
+					if (lookAheadCount != 0)
+						i = -1;
 				}
 			}
 		}
@@ -448,7 +458,7 @@ namespace Renberel.Compilers.VisualBNF
 		{
 			for (int i = 0; i < this.Transitions.Count; i++)
 			{
-				if (this.Transitions[i].ParseObject.Value == dpo.Value)
+				if (this.Transitions[i].ParseObject.Type == dpo.Type && this.Transitions[i].ParseObject.Value == dpo.Value)
 					return true;
 			}
 			return false;

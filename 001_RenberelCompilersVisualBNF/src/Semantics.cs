@@ -803,7 +803,7 @@ namespace Renberel.Compilers.VisualBNF
 				}
 				else if (objectTree.LabelName == "QUOTEDSTRING")
 				{
-					Terminal t = FindTerminalByLabel("LITERAL_" + objectTree.ValueName.Substring(1, objectTree.ValueName.Length - 2));
+					Terminal t = FindTerminalByLabel("LITERAL_" + UnescapeString(objectTree.ValueName));
 
 					if (t == null)
 					{
@@ -1264,7 +1264,10 @@ namespace Renberel.Compilers.VisualBNF
 			foreach (char c in charList)
 			{
 				if (!hash.Contains(c))
+				{
 					cs.CalculatedChars.Add(c);
+					hash.Add(c, c);
+				}
 			}		
 		}
 
@@ -1491,14 +1494,14 @@ namespace Renberel.Compilers.VisualBNF
 						buppercase = Char.ToLower(buppercase);
 						char blowercase = Char.ToUpper(buppercase);
 
-						leftNode.AddTransition(buppercase, rightNode);
+						leftNode.AddTransition(buppercase, snodetemp);
 
 						snodetemp.AddTransition(terminal.Character, snodetemp);
 						snodetemp.AddTransition(buppercase, snodetemp);
 
 						if (buppercase != blowercase)
 						{
-							leftNode.AddTransition(blowercase, rightNode);
+							leftNode.AddTransition(blowercase, snodetemp);
 							snodetemp.AddTransition(blowercase, snodetemp);
 						}
 					}
@@ -1521,14 +1524,14 @@ namespace Renberel.Compilers.VisualBNF
 						buppercase = Char.ToLower(buppercase);
 						char blowercase = Char.ToUpper(buppercase);
 
-						leftNode.AddTransition(buppercase, rightNode);
+						leftNode.AddTransition(buppercase, snodetemp);
 
 						snodetemp.AddTransition(terminal.Character, snodetemp);
 						snodetemp.AddTransition(buppercase, snodetemp);
 
 						if (buppercase != blowercase)
 						{
-							leftNode.AddTransition(blowercase, rightNode);
+							leftNode.AddTransition(blowercase, snodetemp);
 							snodetemp.AddTransition(blowercase, snodetemp);
 						}
 					}

@@ -1337,6 +1337,7 @@ namespace Renberel.Compilers.VisualBNF
                 if (htable.Contains(c)==false)
                 {
                     cs.CalculatedChars.Add(c);
+                    htable.Add(c, c);
                 }
             }
         }

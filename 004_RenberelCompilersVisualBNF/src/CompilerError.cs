@@ -28,8 +28,7 @@ namespace Renberel.Compilers.VisualBNF
 		
 		public override string ToString()
 		{
-			// Throws if ErrorId is null.
-			return ErrorType + ": " + ErrorText + " (Error Id: " + ErrorId.ToString() + ") at row " + Row.ToString() + ", column " + Column.ToString();
+			return ErrorType + ": " + ErrorText + " (Error Id: " + ErrorId + ") at row " + Row.ToString() + ", column " + Column.ToString();
 		}
 	}
 }

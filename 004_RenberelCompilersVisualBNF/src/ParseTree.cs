@@ -130,33 +130,30 @@ namespace Renberel.Compilers.VisualBNF
         }
 
         /// <summary>
-        /// Returns the same node as GetNext; it does not step backwards.
+        /// Pre-order predecessor: the parent of a first child, otherwise the last descendant of the
+        /// previous sibling. Returns null for the root.
         /// </summary>
         public ParseTree GetPrev()
         {
-            if (ChildNodes.Count > 0)
-            {
-                return ChildNodes[0];
-            }
             if (Parent == null)
             {
                 return null;
             }
-            ParseTree tree = this;
-            while (tree.Index >= tree.Parent.ChildNodes.Count - 1)
+            if (Index <= 0)
             {
-                tree = tree.Parent;
-                if (tree.Parent == null)
-                {
-                    return null;
-                }
+                return Parent;
             }
-            return tree.Parent.ChildNodes[tree.Index + 1];
+            ParseTree tree = Parent.ChildNodes[Index - 1];
+            while (tree.ChildNodes.Count > 0)
+            {
+                tree = tree.ChildNodes[tree.ChildNodes.Count - 1];
+            }
+            return tree;
         }
 
         /// <summary>
-        /// Returns null for the first or last child whatever index is asked for. A root node
-        /// returns itself only for index 0.
+        /// Returns null for an index outside the parent's children. A root node returns itself
+        /// only for index 0.
         /// </summary>
         public ParseTree GetSibling(int index)
         {
@@ -168,11 +165,11 @@ namespace Renberel.Compilers.VisualBNF
                 }
                 return null;
             }
-            if (Index <= 0)
+            if (index < 0)
             {
                 return null;
             }
-            if (Index >= Parent.ChildNodes.Count - 1)
+            if (index > Parent.ChildNodes.Count - 1)
             {
                 return null;
             }

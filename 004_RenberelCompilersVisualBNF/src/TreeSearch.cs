@@ -161,6 +161,10 @@ namespace Renberel.Compilers.VisualBNF
                 {
                     ParseTree tree = CurrentTree;
                     CurrentTree = CurrentTree.GetNext();
+                    if (CurrentTree != null && CurrentTree.Depth < StartTree.Depth)
+                    {
+                        CurrentTree = null;
+                    }
                     return tree;
                 }
                 else
@@ -212,7 +216,7 @@ namespace Renberel.Compilers.VisualBNF
         }
 
         /// <summary>
-        /// Moves forward with GetNext when there is no match, just as FindToLast does.
+        /// Like FindToLast, but walks backwards with GetPrev towards the root.
         /// </summary>
         public ParseTree FindBackwardToFirst()
         {
@@ -233,7 +237,7 @@ namespace Renberel.Compilers.VisualBNF
                 }
                 else
                 {
-                    if ((CurrentTree = CurrentTree.GetNext()) == null)
+                    if ((CurrentTree = CurrentTree.GetPrev()) == null)
                     {
                         break;
                     }

@@ -194,15 +194,21 @@ namespace Renberel.Compilers.VisualBNF.Interop
             string namespaceName = Path.GetFileNameWithoutExtension(fileName);
             // FileMode.Create overwrites an earlier table file of the same name.
             FileStream fileStream = new FileStream(paccsOutFileName, FileMode.Create, FileAccess.Write, FileShare.Read);
-            CodeGenerator cg = new CodeGenerator(namespaceName, dynamicCompiler, fileStream);
-            ArrayList codeList = cg.Generate();
-            foreach (string line in codeList)
+            try
             {
-                // ASCII gives one byte per char, so Length + 2 matches the byte count; any
-                // non-ASCII char is written as '?'.
-                fileStream.Write(System.Text.Encoding.ASCII.GetBytes(line + "\r\n"), 0, line.Length + 2);
+                CodeGenerator cg = new CodeGenerator(namespaceName, dynamicCompiler, fileStream);
+                ArrayList codeList = cg.Generate();
+                foreach (string line in codeList)
+                {
+                    // ASCII gives one byte per char, so Length + 2 matches the byte count; any
+                    // non-ASCII char is written as '?'.
+                    fileStream.Write(System.Text.Encoding.ASCII.GetBytes(line + "\r\n"), 0, line.Length + 2);
+                }
             }
-            fileStream.Close();
+            finally
+            {
+                fileStream.Close();
+            }
 
 
             CSharpCodeProvider provider = new CSharpCodeProvider();
