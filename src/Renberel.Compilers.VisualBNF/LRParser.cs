@@ -188,13 +188,13 @@ namespace Renberel.Compilers.VisualBNF
 				obj.EndIndex = 0;
 				return;
 			}
-			LRObject obj2 = lrObject.Peek();
-			obj.StartIndex = obj2.StartIndex;
-			obj.EndIndex = obj2.EndIndex;
+			LRObject entry = lrObject.Peek();
+			obj.StartIndex = entry.StartIndex;
+			obj.EndIndex = entry.EndIndex;
 			do
 			{
-				obj2 = lrObject.Pop();
-				MergeTokenPosition(obj2, obj);
+				entry = lrObject.Pop();
+				MergeTokenPosition(entry, obj);
 				size--;
 			}
 			while (size > 0);
@@ -216,7 +216,7 @@ namespace Renberel.Compilers.VisualBNF
 		
 		bool RecoverError()
 		{
-			List<LRParser> clone = new List<LRParser>();
+			List<LRParser> candidates = new List<LRParser>();
 			if (token == -1)
 			{
 				token = ParseToken();
@@ -234,116 +234,116 @@ namespace Renberel.Compilers.VisualBNF
 				{
 					if (i != scanner.TerminalEofIndex && lrTable[state, i] != -1)
 					{
-						LRParser parser4 = Clone();
-						parser4.mode = modeEnum.Insert;
+						LRParser insertParser = Clone();
+						insertParser.mode = modeEnum.Insert;
 						if (nesting==1)
 						{
 							error = new CompilerError();
-							error.StartIndex = parser4.scanner.StartIndex;
-							error.EndIndex = parser4.scanner.EndIndex;
+							error.StartIndex = insertParser.scanner.StartIndex;
+							error.EndIndex = insertParser.scanner.EndIndex;
 							error.ErrorId = "SC0002";
 							error.ErrorText = terminals[i, 1] + " expected";
-							parser4.errors.Add(error);
+							insertParser.errors.Add(error);
 						}
-						parser4.token = i;
-						parser4.scanner.Token = "";
-						LRParser parser5 = parser4.Clone();
-						parser5.afterInsert = true;
-						parser5.scanner.TextOffset = parser4.scanner.StartIndex;
-						parser5.Parse();
-						parser4.totalErrors = parser5.totalErrors;
+						insertParser.token = i;
+						insertParser.scanner.Token = "";
+						LRParser insertTrial = insertParser.Clone();
+						insertTrial.afterInsert = true;
+						insertTrial.scanner.TextOffset = insertParser.scanner.StartIndex;
+						insertTrial.Parse();
+						insertParser.totalErrors = insertTrial.totalErrors;
 						// The inserted token was counted as accepted by the trial parse, so one is
 						// taken off to keep it from looking like real progress.
-						parser4.totalAccepted = parser5.totalAccepted-1;
-						clone.Add(parser4);
+						insertParser.totalAccepted = insertTrial.totalAccepted-1;
+						candidates.Add(insertParser);
 						break;
 					}
 				}
 			}
 			
-			LRParser parser3 = Clone();
+			LRParser deleteParser = Clone();
 			if (nesting == 1)
 			{
 				error = new CompilerError();
-				error.StartIndex = parser3.scanner.StartIndex;
-				error.EndIndex = parser3.scanner.EndIndex;
+				error.StartIndex = deleteParser.scanner.StartIndex;
+				error.EndIndex = deleteParser.scanner.EndIndex;
 				error.ErrorId = "SC0003";
 				error.ErrorText = "Unexpected token";
-				parser3.errors.Add(error);
+				deleteParser.errors.Add(error);
 			}
-			parser3.mode = modeEnum.Delete;
-			parser3.token = parser3.ParseToken();
-			LRParser parser6 = parser3.Clone();
-			parser6.Parse();
-			parser3.totalErrors = parser6.totalErrors;
-			parser3.totalAccepted = parser6.totalAccepted;
-			clone.Add(parser3);
+			deleteParser.mode = modeEnum.Delete;
+			deleteParser.token = deleteParser.ParseToken();
+			LRParser deleteTrial = deleteParser.Clone();
+			deleteTrial.Parse();
+			deleteParser.totalErrors = deleteTrial.totalErrors;
+			deleteParser.totalAccepted = deleteTrial.totalAccepted;
+			candidates.Add(deleteParser);
 			
 			for (i = 0; i < terminals.GetLength(0); i++)
 			{
 				if (i != scanner.TerminalEofIndex && lrTable[state, i] != -1)
 				{
-					LRParser parser7 = Clone();
-					parser7.mode = modeEnum.Panic;
+					LRParser panicParser = Clone();
+					panicParser.mode = modeEnum.Panic;
 					if (nesting==1)
 					{
 						error = new CompilerError();
-						error.StartIndex = parser7.scanner.StartIndex;
-						error.EndIndex = parser7.scanner.EndIndex;
+						error.StartIndex = panicParser.scanner.StartIndex;
+						error.EndIndex = panicParser.scanner.EndIndex;
 						error.ErrorId = "SC0004";
 						error.ErrorText = terminals[i, 1] + " expected";
-						parser7.errors.Add(error);
+						panicParser.errors.Add(error);
 					}
 					int j = 0;
 					do
 					{
-						parser7.token = parser7.ParseToken();
+						panicParser.token = panicParser.ParseToken();
 						// Panic mode skips at most six tokens looking for the expected terminal.
 						// The skipped count j is added to the error score below.
-						if (parser7.scanner.Eof || j > 5)
+						if (panicParser.scanner.Eof || j > 5)
 						{
 							break;
 						}
 						j++;
-					} while (parser7.token != i);
+					} while (panicParser.token != i);
 						
-					if (!parser7.scanner.Eof && j<=5)
+					if (!panicParser.scanner.Eof && j<=5)
 					{
-						LRParser parser9 = parser7.Clone();
-						parser9.scanner.TextOffset = parser7.scanner.TextOffset;
-						parser9.Parse();
-						parser7.totalErrors = parser9.totalErrors + j;
-						parser7.totalAccepted = parser9.totalAccepted;
-						clone.Add(parser7);
+						LRParser panicTrial = panicParser.Clone();
+						panicTrial.scanner.TextOffset = panicParser.scanner.TextOffset;
+						panicTrial.Parse();
+						panicParser.totalErrors = panicTrial.totalErrors + j;
+						panicParser.totalAccepted = panicTrial.totalAccepted;
+						candidates.Add(panicParser);
 					}
 				}
 			}
 			
-			LRParser parser11 = Clone();
-			parser11.mode = modeEnum.Pull;
+			LRParser pullParser = Clone();
+			pullParser.mode = modeEnum.Pull;
 			List<int> states = new List<int>();
-			while (parser11.stackState.Count > 1)
+			while (pullParser.stackState.Count > 1)
 			{
-				int count = parser11.lrTableDotPosition[parser11.state];
+				int count = pullParser.lrTableDotPosition[pullParser.state];
 				// This always overwrites the dot-position count, so each pull step pops exactly
 				// one state.
 				count=1;
 				for (int k = 0; k < count; k++)
 				{
-					parser11.stackState.Pop();
-					parser11.stackObject.Pop();
+					pullParser.stackState.Pop();
+					pullParser.stackObject.Pop();
 				}
-				parser11.state = parser11.stackState.Peek();
+				pullParser.state = pullParser.stackState.Peek();
 				// Each exposed state is tried only once, because repeated states would give the
 				// same candidate.
-				if (!states.Contains(parser11.state))
+				if (!states.Contains(pullParser.state))
 				{
-					states.Add(parser11.state);
-					LRParser parser = parser11.Clone();
+					states.Add(pullParser.state);
+					LRParser parser = pullParser.Clone();
 					parser.Parse();
 					int totalAccepted = parser.totalAccepted - 1;
 					int totalErrors = parser.totalErrors;
-					parser = parser11.Clone();
+					parser = pullParser.Clone();
 					parser.totalAccepted = totalAccepted;
 					parser.totalErrors = totalErrors;
 					if (nesting==1)
@@ -355,31 +355,31 @@ namespace Renberel.Compilers.VisualBNF
 						error2.ErrorText = "invalid expression term '" + terminals[parser.token,1] + "'";
 						parser.errors.Add(error2);
 					}
-					clone.Add(parser);
+					candidates.Add(parser);
 				}
 			}
-			if (clone.Count > 0)
+			if (candidates.Count > 0)
 			{
-				LRParser parser12 = clone[0];
-				for (int k = 1; k < clone.Count; k++)
+				LRParser bestParser = candidates[0];
+				for (int k = 1; k < candidates.Count; k++)
 				{
 					// The candidate with the highest accepted-minus-errors score wins. On a tie,
 					// the one with fewer errors wins; otherwise the earlier one in the list stays.
-					if (parser12.totalAccepted - parser12.totalErrors < clone[k].totalAccepted - clone[k].totalErrors)
+					if (bestParser.totalAccepted - bestParser.totalErrors < candidates[k].totalAccepted - candidates[k].totalErrors)
 					{
-						parser12 = clone[k];
+						bestParser = candidates[k];
 					}
-					else if (parser12.totalAccepted - parser12.totalErrors == clone[k].totalAccepted - clone[k].totalErrors && parser12.totalErrors > clone[k].totalErrors)
+					else if (bestParser.totalAccepted - bestParser.totalErrors == candidates[k].totalAccepted - candidates[k].totalErrors && bestParser.totalErrors > candidates[k].totalErrors)
 					{
-						parser12 = clone[k];
+						bestParser = candidates[k];
 					}
 				}
 				if (nesting == 1)
 				{
 					// Each candidate's own errors list starts empty in Clone, so index 0 is the
 					// message that candidate's repair added at nesting 1.
-					errors.Add(parser12.errors[0]);
-					this.Copy(parser12);
+					errors.Add(bestParser.errors[0]);
+					this.Copy(bestParser);
 					if (mode == modeEnum.Insert)
 					{
 						afterInsert = true;
@@ -392,7 +392,7 @@ namespace Renberel.Compilers.VisualBNF
 				}
 				else
 				{
-					Copy(parser12);
+					Copy(bestParser);
 					if (mode==modeEnum.Insert)
 					{
 						afterInsert=true;
@@ -401,7 +401,7 @@ namespace Renberel.Compilers.VisualBNF
 			}
 			nesting--;
 			this.afterRecover = true;
-			return clone.Count > 0;
+			return candidates.Count > 0;
 		}
 		
 		#endregion
@@ -487,44 +487,44 @@ namespace Renberel.Compilers.VisualBNF
 						// reductionSize and reductionProds.
 						if (state >= 2000000000)
 						{
-							int num2 = state - 2000000000;
-							int size = reductionSize[num2];
-							int num3 = reductionProds[num2];
+							int reductionIndex = state - 2000000000;
+							int size = reductionSize[reductionIndex];
+							int productionIndex = reductionProds[reductionIndex];
 							Stack<LRObject> lrObject = new Stack<LRObject>();
 							for (int i = 0; i < size; i++)
 							{
 								lrObject.Push(stackObject.Pop());
 								stackState.Pop();
 							}
-							LRObject obj2 = new LRObject();
-							obj2.ObjectId=num2;
-							obj2.ObjectType = LRObject.objectEnum.NonTerminal;
-							obj2.Name=productions[num3];
-							obj2.Value="";
+							LRObject reduced = new LRObject();
+							reduced.ObjectId=reductionIndex;
+							reduced.ObjectType = LRObject.objectEnum.NonTerminal;
+							reduced.Name=productions[productionIndex];
+							reduced.Value="";
 							// An empty production has no tokens to span, so it takes the current
 							// token's range. Without this its span would stay 0 and FindTreeAtPos
 							// would miss it.
 							if (size == 0)
 							{
-								obj2.StartIndex=scanner.StartIndex;
-								obj2.EndIndex=scanner.EndIndex;
+								reduced.StartIndex=scanner.StartIndex;
+								reduced.EndIndex=scanner.EndIndex;
 							}
 							else
 							{
 								// A copy is passed because MergeTokens pops its stack, and
 								// lrObject must keep its entries for the child loop below.
-								MergeTokens(new Stack<LRObject>(lrObject), size, obj2);
+								MergeTokens(new Stack<LRObject>(lrObject), size, reduced);
 							}
-							obj2.Tree = new ParseTree(obj2.Name, obj2.Value, ParseTree.ParseTreeType.NonTerminal);
-							obj2.Tree.StartIndex=obj2.StartIndex;
-							obj2.Tree.EndIndex=obj2.EndIndex;
+							reduced.Tree = new ParseTree(reduced.Name, reduced.Value, ParseTree.ParseTreeType.NonTerminal);
+							reduced.Tree.StartIndex=reduced.StartIndex;
+							reduced.Tree.EndIndex=reduced.EndIndex;
 							
 							for (int i = 0; i < size; i++)
 							{
-								obj2.Tree.AddChild(lrObject.Pop().Tree);
+								reduced.Tree.AddChild(lrObject.Pop().Tree);
 							}
 							state = stackState.Peek();
-							stackObject.Push(obj2);
+							stackObject.Push(reduced);
 							
 							// After the final reduction the exposed state is 0 only when the whole
 							// input reduced to the start symbol, so only then is the parse
@@ -548,42 +548,42 @@ namespace Renberel.Compilers.VisualBNF
 						// then takes the goto column terminals.GetLength(0) + reductionProds[7].
 						if (state >= 1000000000)
 						{
-							int num2 = state - 1000000000;
-							int size = reductionSize[num2];
-							int num3 = reductionProds[num2];
+							int reductionIndex = state - 1000000000;
+							int size = reductionSize[reductionIndex];
+							int productionIndex = reductionProds[reductionIndex];
 							Stack<LRObject> lrObject = new Stack<LRObject>();
 							for (int i = 0; i < size; i++)
 							{
 								lrObject.Push(stackObject.Pop());
 								stackState.Pop();
 							}
-							LRObject obj2 = new LRObject();
-							obj2.ObjectId=num2;
-							obj2.ObjectType = LRObject.objectEnum.NonTerminal;
-							obj2.Name=productions[num3];
-							obj2.Value="";
+							LRObject reduced = new LRObject();
+							reduced.ObjectId=reductionIndex;
+							reduced.ObjectType = LRObject.objectEnum.NonTerminal;
+							reduced.Name=productions[productionIndex];
+							reduced.Value="";
 							if (size == 0)
 							{
-								obj2.StartIndex=scanner.StartIndex;
-								obj2.EndIndex=scanner.EndIndex;
+								reduced.StartIndex=scanner.StartIndex;
+								reduced.EndIndex=scanner.EndIndex;
 							}
 							else
 							{
-								MergeTokens(new Stack<LRObject>(lrObject), size, obj2);
+								MergeTokens(new Stack<LRObject>(lrObject), size, reduced);
 							}
-							obj2.Tree = new ParseTree(obj2.Name, obj2.Value, ParseTree.ParseTreeType.NonTerminal);
-							obj2.Tree.StartIndex=obj2.StartIndex;
-							obj2.Tree.EndIndex=obj2.EndIndex;
+							reduced.Tree = new ParseTree(reduced.Name, reduced.Value, ParseTree.ParseTreeType.NonTerminal);
+							reduced.Tree.StartIndex=reduced.StartIndex;
+							reduced.Tree.EndIndex=reduced.EndIndex;
 							
 							for (int i = 0; i < size; i++)
 							{
-								obj2.Tree.AddChild(lrObject.Pop().Tree);
+								reduced.Tree.AddChild(lrObject.Pop().Tree);
 							}
-							stackObject.Push(obj2);
+							stackObject.Push(reduced);
 							state = stackState.Peek();
 							// The goto columns sit after all the terminal columns in lrTable, so
 							// nonterminal n is stored at column terminal count + n.
-							state = lrTable[state, terminals.GetLength(0) + num3];
+							state = lrTable[state, terminals.GetLength(0) + productionIndex];
 							stackState.Push(state);
 						}
 						else
@@ -649,8 +649,7 @@ namespace Renberel.Compilers.VisualBNF
 		/// </summary>
 		public int ParseToken()
 		{
-			int val = scanner.ScanToken();
-			return val;
+			return scanner.ScanToken();
 		}
 
 		#endregion
