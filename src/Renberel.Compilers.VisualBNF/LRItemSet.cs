@@ -95,8 +95,8 @@ namespace Renberel.Compilers.VisualBNF
 					t = this.Tracers[j];
 					while (t.StackObject.Count > 0)
 					{
-						DynamicParseObject po = (DynamicParseObject)t.StackObject.Pop();
-						int index = (int)t.StackIndex.Pop();
+						DynamicParseObject po = t.StackObject.Pop();
+						int index = t.StackIndex.Pop();
 						// Sequence node: push the parent back with the next child index, then the
 						// child, so children are walked left to right.
 						if (po.Type == ParseBaseObject.PE_TYPE.PE_AND)
@@ -249,8 +249,7 @@ namespace Renberel.Compilers.VisualBNF
 					}
 					LRItemSet lis = new LRItemSet();
 					lis.MainProductions.Add(spl[dot]);
-					bool epsilon = false;
-					epsilon = lis.GenerateProductionWithoutAlternatives();
+					bool epsilon = lis.GenerateProductionWithoutAlternatives();
 					for (int j = 0; j < lis.LRItems.Count; j++)
 					{
 						lis.LRItems[j].MainProduction = false;
@@ -418,17 +417,16 @@ namespace Renberel.Compilers.VisualBNF
 		/// <returns>True if both items have the same production, dot position and serialized production</returns>
 		public bool IsItemFoundWithOtherLookahead(LRItem item1, LRItem item2)
 		{
-			LRItem item = item1;
 			bool found = false;
 			DynamicParseObject[] itemSerialized = null;
-			if (item.Production == item2.Production)
+			if (item1.Production == item2.Production)
 			{
-				if (item.SerializedProduction.Count == item2.SerializedProduction.Count)
+				if (item1.SerializedProduction.Count == item2.SerializedProduction.Count)
 				{
-					if (item.DotPosition == item2.DotPosition)
+					if (item1.DotPosition == item2.DotPosition)
 					{
 						if (itemSerialized == null)
-							itemSerialized = item.SerializedProduction.ToArray();
+							itemSerialized = item1.SerializedProduction.ToArray();
 						DynamicParseObject[] itemGood = item2.SerializedProduction.ToArray();
 						found = true;
 						for (int j = 0; j < itemGood.Length; j++)
@@ -614,10 +612,10 @@ namespace Renberel.Compilers.VisualBNF
 							else
 								newItemSet = aux;
 
-							LRItemSetTransition einTransition = new LRItemSetTransition();
-							einTransition.DestinationItemSet = newItemSet;
-							einTransition.ParseObject = lrItem.SerializedProduction[dotPosition];
-							lrItemSet.Transitions.Add(einTransition);
+							LRItemSetTransition transition = new LRItemSetTransition();
+							transition.DestinationItemSet = newItemSet;
+							transition.ParseObject = lrItem.SerializedProduction[dotPosition];
+							lrItemSet.Transitions.Add(transition);
 						}
 					}
 				}
@@ -687,11 +685,11 @@ namespace Renberel.Compilers.VisualBNF
 			{
 				for (int i = 0; i < count; i++)
 				{
-					LRItemSet lrItemSet1 = (LRItemSet)this[i];
+					LRItemSet lrItemSet1 = this[i];
 
 					for (int j = i + 1; j < count; j++)
 					{
-						LRItemSet lrItemSet2 = (LRItemSet)this[j];
+						LRItemSet lrItemSet2 = this[j];
 						// Equal hashes only select candidates; MergeItems checks the item-by-item
 						// match.
 						if (lrItemSet1.GetHashCode() == lrItemSet2.GetHashCode())
@@ -713,11 +711,11 @@ namespace Renberel.Compilers.VisualBNF
 				// Only the newest set, at count-1, is compared with every earlier set.
 				for (int i = count - 1; i < count; i++)
 				{
-					LRItemSet lrItemSet1 = (LRItemSet)this[i];
+					LRItemSet lrItemSet1 = this[i];
 
 					for (int j = 0; j < count - 1; j++)
 					{
-						LRItemSet lrItemSet2 = (LRItemSet)this[j];
+						LRItemSet lrItemSet2 = this[j];
 						if (lrItemSet1.GetHashCode() == lrItemSet2.GetHashCode())
 						{
 							if (lrItemSet1.LRItems.Count > lrItemSet2.LRItems.Count)
@@ -885,23 +883,23 @@ namespace Renberel.Compilers.VisualBNF
 				LRItemSet lrItemSet = lrl[i];
 				// This copy keeps every item's lookaheads and forces MainProduction true; it is
 				// compared with lookaheads included below.
-				LRItemSet lrItemSetWithoutLookAhead = new LRItemSet();
+				LRItemSet lrItemSetCopy = new LRItemSet();
 				for (j = 0; j < lrItemSet.LRItems.Count; j++)
 				{
-					LRItem rrr = new LRItem();
-					rrr.DotPosition = lrItemSet.LRItems[j].DotPosition;
-					rrr.MainProduction = true;
-					rrr.Production = lrItemSet.LRItems[j].Production;
-					rrr.SerializedProduction = lrItemSet.LRItems[j].SerializedProduction;
-					rrr.LookAheads = new List<DynamicParseObject>(lrItemSet.LRItems[j].LookAheads);
-					lrItemSetWithoutLookAhead.LRItems.Add(rrr);
+					LRItem itemCopy = new LRItem();
+					itemCopy.DotPosition = lrItemSet.LRItems[j].DotPosition;
+					itemCopy.MainProduction = true;
+					itemCopy.Production = lrItemSet.LRItems[j].Production;
+					itemCopy.SerializedProduction = lrItemSet.LRItems[j].SerializedProduction;
+					itemCopy.LookAheads = new List<DynamicParseObject>(lrItemSet.LRItems[j].LookAheads);
+					lrItemSetCopy.LRItems.Add(itemCopy);
 				}
 
 				// Match ignoring lookahead contents first; note IsItemFound merges the new set's
 				// lookaheads into the existing items as a side effect.
 				if (IsItemSetSame(lrItemSet, itemSet))
 				{
-					if (IsItemSetSame2(lrItemSet, lrItemSetWithoutLookAhead))
+					if (IsItemSetSame2(lrItemSet, lrItemSetCopy))
 					{
 						isNewItem = false;
 						return lrItemSet;
