@@ -90,7 +90,7 @@ namespace Renberel.Compilers.VisualBNF
 						// Past the end of the text the scanner feeds character 0, so tables that
 						// accept it at the end yield the TerminalEofIndex token instead of running
 						// off the string.
-						c			= (char)0;
+						c			= 0;
 					}
 					else
 					{

@@ -1330,7 +1330,7 @@ namespace Renberel.Compilers.VisualBNF
             Hashtable htable = new Hashtable();
             foreach (char c in cs.CalculatedChars)
             {
-                htable.Add((char)c, (char)c);
+                htable.Add(c, c);
             }
             foreach (char c in charList)
             {
@@ -1347,7 +1347,7 @@ namespace Renberel.Compilers.VisualBNF
             Hashtable htable = new Hashtable();
             foreach (char c in cs.CalculatedChars)
             {
-                htable.Add((char)c, (char)c);
+                htable.Add(c, c);
             }
             foreach (char c in charList)
             {
@@ -1362,7 +1362,7 @@ namespace Renberel.Compilers.VisualBNF
         {
             for (int i = 0; i < charset.CharsetOperations.Count; i++)
             {
-                CharsetOperation csop = (CharsetOperation)charset.CharsetOperations[i];
+                CharsetOperation csop = charset.CharsetOperations[i];
                 if (csop.ObjectType == CharsetOperation.ObjectTypeEnum.Chars)
                 {
                     if (csop.OperationType == CharsetOperation.OperationTypeEnum.Add)
@@ -1428,7 +1428,7 @@ namespace Renberel.Compilers.VisualBNF
         {
             foreach (Terminal param in tSubParams)
             {
-                t.ChildNodes.Add((Terminal)param);
+                t.ChildNodes.Add(param);
             }
         }
 
@@ -1514,7 +1514,7 @@ namespace Renberel.Compilers.VisualBNF
                     {
                         nfaRight = new NFAStateNode();
                     }
-                    ConstructNFANodes((Terminal)terminal.ChildNodes[i], nfaLeft, nfaRight);
+                    ConstructNFANodes(terminal.ChildNodes[i], nfaLeft, nfaRight);
                     nfaLeft = nfaRight;
                 }        
             }
@@ -1523,7 +1523,7 @@ namespace Renberel.Compilers.VisualBNF
                 // All alternatives share the same start and end nodes.
                 for (int i = 0; i < terminal.ChildNodes.Count; i++)
                 {
-                    ConstructNFANodes((Terminal)terminal.ChildNodes[i], leftNode, rightNode);
+                    ConstructNFANodes(terminal.ChildNodes[i], leftNode, rightNode);
                 }
             }
             else if (terminal.Type == Terminal.TypeEnum.Terminal)
@@ -1534,7 +1534,7 @@ namespace Renberel.Compilers.VisualBNF
                     {
                         // In case-insensitive mode both the lower-case and upper-case forms get an
                         // edge, and the second edge is added only when they differ.
-                        char al = terminal.Character; al = char.ToLower(al);
+                        char al = char.ToLower(terminal.Character);
                         char au = char.ToUpper(al);
                         leftNode.AddTransition(al, rightNode);
                         if (al != au)
@@ -1551,7 +1551,7 @@ namespace Renberel.Compilers.VisualBNF
                 {
                     if (caseInsensitive)
                     {
-                        char al = terminal.Character; al = char.ToLower(al);
+                        char al = char.ToLower(terminal.Character);
                         char au = char.ToUpper(al);
                         leftNode.AddTransition(al, rightNode);
                         if (al != au)
@@ -1574,7 +1574,7 @@ namespace Renberel.Compilers.VisualBNF
                     NFAStateNode centerNode = new NFAStateNode();
                     if (caseInsensitive)
                     {
-                        char al = terminal.Character; al = char.ToLower(al);
+                        char al = char.ToLower(terminal.Character);
                         char au = char.ToUpper(al);
                         leftNode.AddTransition(al, centerNode);
                         // The character as written is added too, alongside its lower-case and
@@ -1601,7 +1601,7 @@ namespace Renberel.Compilers.VisualBNF
                     NFAStateNode centerNode = new NFAStateNode();
                     if (caseInsensitive)
                     {
-                        char al = terminal.Character; al = char.ToLower(al);
+                        char al = char.ToLower(terminal.Character);
                         char au = char.ToUpper(al);
                         leftNode.AddTransition(al, centerNode);
                         centerNode.AddTransition(terminal.Character, centerNode);
@@ -2013,9 +2013,8 @@ namespace Renberel.Compilers.VisualBNF
             }
             for (int i = 0; i < first.Count; i++)
             {
-                object dpo = first[i];
                 // A null entry in a FIRST list stands for the empty string.
-                if (dpo == null)
+                if (first[i] == null)
                 {
                     return true;
                 }
@@ -2088,7 +2087,7 @@ namespace Renberel.Compilers.VisualBNF
                             // Productions are compared by reference. FindDynamicObjectByName
                             // returns the single shared object, so every use of a production is
                             // the same instance.
-                            if ((object)itemsPO[k] == (object)dpo)
+                            if (itemsPO[k] == dpo)
                             {
                                 bool eFound = false;
                                 // The FIRST of each following symbol is added until a symbol that
