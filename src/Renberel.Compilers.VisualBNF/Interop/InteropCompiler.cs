@@ -190,10 +190,10 @@ namespace Renberel.Compilers.VisualBNF.Interop
             Directory.CreateDirectory("GeneratedTables");
             // Paths are relative to the current working directory; the file name without extension
             // becomes both the .cs name and the namespace suffix.
-            string paccsOutFileName = @"GeneratedTables\" + Path.GetFileNameWithoutExtension(fileName) + ".cs";
+            string tableFileName = @"GeneratedTables\" + Path.GetFileNameWithoutExtension(fileName) + ".cs";
             string namespaceName = Path.GetFileNameWithoutExtension(fileName);
             // FileMode.Create overwrites an earlier table file of the same name.
-            FileStream fileStream = new FileStream(paccsOutFileName, FileMode.Create, FileAccess.Write, FileShare.Read);
+            FileStream fileStream = new FileStream(tableFileName, FileMode.Create, FileAccess.Write, FileShare.Read);
             try
             {
                 CodeGenerator cg = new CodeGenerator(namespaceName, dynamicCompiler, fileStream);
@@ -225,7 +225,7 @@ namespace Renberel.Compilers.VisualBNF.Interop
 
             // Compiler diagnostics are appended to Errors as OU0001 entries, after whatever the
             // last parse left there.
-            System.CodeDom.Compiler.CompilerResults compiledTableDll = provider.CompileAssemblyFromFile(cp, paccsOutFileName);
+            System.CodeDom.Compiler.CompilerResults compiledTableDll = provider.CompileAssemblyFromFile(cp, tableFileName);
             foreach (System.CodeDom.Compiler.CompilerError err in compiledTableDll.Errors)
             {
                 CompilerError ce = new CompilerError();
