@@ -22,16 +22,16 @@ namespace Renberel.Compilers.VisualBNF
         public void GenerateTreeArray(ParseTree tree)
         {
             TreeArray = new List<ParseTree>();
-            GenerateTreeArray2(tree, 0);
+            GenerateTreeArrayRecursive(tree, 0);
         }
 
-        private void GenerateTreeArray2(ParseTree tree, int j)
+        private void GenerateTreeArrayRecursive(ParseTree tree, int j)
         {
             TreeArray.Add(tree);
             for (int i = 0; i < tree.ChildNodes.Count; i++)
             {
                 ParseTree child = tree.ChildNodes[i];
-                GenerateTreeArray2(child, ++j);
+                GenerateTreeArrayRecursive(child, ++j);
             }
         }
 
